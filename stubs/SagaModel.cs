@@ -1,0 +1,5 @@
+// Stand-in for the maker's Elladex.Nats.Models package, which no registry serves: the saga a
+// message belongs to.
+namespace Elladex.Nats.Models;
+
+public sealed record SagaModel(Guid SagaId, string StepName);
