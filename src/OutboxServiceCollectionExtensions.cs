@@ -1,3 +1,4 @@
+using System.Threading.Channels;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Elladex.Messaging.Outbox.Migrations;
@@ -17,6 +18,9 @@ public static class OutboxServiceCollectionExtensions
         services.AddSingleton(options);
         services.TryAddSingleton<IOutboxDataSourceProvider, SingleOutboxDataSourceProvider>();
         services.AddSingleton<IOutboxMigrator, OutboxMigrator>();
+        services.AddSingleton(Channel.CreateUnbounded<OutboxChannelItem>());
+        services.AddSingleton<IOutboxWriter, OutboxWriter>();
+        services.AddSingleton<INatsOutbox, NatsOutbox>();
         return services;
     }
 }

@@ -141,7 +141,7 @@ ON CONFLICT DO NOTHING";
         }
     }
 
-    private static string EscapeIdentifier(string identifier)
+    internal static string EscapeIdentifier(string identifier)
     {
         return identifier?.Replace("\"", "\"\"");
     }
