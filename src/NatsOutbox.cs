@@ -8,35 +8,17 @@ using Elladex.Nats.Models;
 
 namespace Elladex.Messaging.Outbox;
 
-internal sealed class NatsOutbox : INatsOutbox
+internal sealed class NatsOutbox(IOutboxWriter writer, IOutboxDataSourceProvider provider,
+    Channel<OutboxChannelItem> channel) : INatsOutbox
 {
-    private readonly IOutboxWriter _writer;
-    private readonly IOutboxDataSourceProvider _provider;
-    private readonly Channel<OutboxChannelItem> _channel;
-
-    public NatsOutbox(IOutboxWriter writer, IOutboxDataSourceProvider provider, Channel<OutboxChannelItem> channel)
-    {
-        _writer = writer;
-        _provider = provider;
-        _channel = channel;
-    }
-
-    public Task PublishJetStreamAsync<TRequest>(string subject, TRequest request, SagaModel saga,
+    public async Task PublishJetStreamAsync<TRequest>(string subject, TRequest request, SagaModel? saga,
         IAmbientTransaction transaction, bool gzip = false, CancellationToken ct = default) where TRequest : class
-        => StoreAsync(subject, request, saga, transaction, gzip, ct);
-
-    public Task PublishJetStreamAsync<TRequest>(string subject, TRequest request,
-        IAmbientTransaction transaction, bool gzip = false, CancellationToken ct = default) where TRequest : class
-        => StoreAsync(subject, request, null, transaction, gzip, ct);
-
-    private async Task StoreAsync<TRequest>(string subject, TRequest request, SagaModel? saga,
-        IAmbientTransaction transaction, bool gzip, CancellationToken ct)
     {
         var payload = JsonSerializer.SerializeToUtf8Bytes(request);
         var headers = new Dictionary<string, string>();
         if (gzip)
         {
-            using var buffer = new MemoryStream();
+            var buffer = new MemoryStream();
             using (var zip = new GZipStream(buffer, CompressionLevel.Fastest))
                 zip.Write(payload);
             payload = buffer.ToArray();
@@ -46,16 +28,16 @@ internal sealed class NatsOutbox : INatsOutbox
         if (saga is not null)
             headers["Saga"] = JsonSerializer.Serialize(saga);
 
-        var message = new OutboxMessage
-        {
-            Id = Guid.NewGuid(), Subject = subject, Payload = payload, Headers = headers,
-            Status = OutboxStatus.Pending, CreatedAt = DateTime.UtcNow
-        };
-        var placement = _provider.ResolveCurrent();
-        await _writer.InsertAsync(message, transaction.Connection, transaction.Transaction, ct).ConfigureAwait(false);
+        var message = new OutboxMessage(Guid.NewGuid(), subject, payload, headers, OutboxStatus.Pending, 0, DateTime.UtcNow);
+        var placement = provider.ResolveCurrent();
+        await writer.InsertAsync(message, transaction.Connection, transaction.Transaction, ct).ConfigureAwait(false);
 
-        // The delivery service reads the channel; a rolled-back transaction never runs this.
+        // Handed on to the delivery after the commit only.
         if (placement.EnableFastPath)
-            transaction.OnCommitted(() => _channel.Writer.TryWrite(new OutboxChannelItem(placement.PlacementId, message)));
+            transaction.OnCommitted(() => channel.Writer.TryWrite(new OutboxChannelItem(placement.PlacementId, message)));
     }
+
+    public Task PublishJetStreamAsync<TRequest>(string subject, TRequest request,
+        IAmbientTransaction transaction, bool gzip = false, CancellationToken ct = default) where TRequest : class
+        => PublishJetStreamAsync(subject, request, null, transaction, gzip, ct);
 }

@@ -10,17 +10,16 @@ namespace Elladex.Messaging.Outbox;
 public static class OutboxServiceCollectionExtensions
 {
     /// <summary>
-    /// Registers the outbox. A caller with several databases registers its own
-    /// IOutboxDataSourceProvider first; otherwise one placement on options.ConnectionString is used.
+    /// The caller registers its INatsConnection, and may register its own IOutboxDataSourceProvider.
     /// </summary>
     public static IServiceCollection AddNatsOutbox(this IServiceCollection services, OutboxOptions options)
     {
-        services.AddSingleton(options);
         services.TryAddSingleton<IOutboxDataSourceProvider, SingleOutboxDataSourceProvider>();
-        services.AddSingleton<IOutboxMigrator, OutboxMigrator>();
-        services.AddSingleton(Channel.CreateUnbounded<OutboxChannelItem>());
-        services.AddSingleton<IOutboxWriter, OutboxWriter>();
-        services.AddSingleton<INatsOutbox, NatsOutbox>();
-        return services;
+        return services.AddSingleton(options)
+            .AddSingleton<IOutboxMigrator, OutboxMigrator>()
+            .AddSingleton(Channel.CreateUnbounded<OutboxChannelItem>())
+            .AddSingleton<IOutboxWriter, OutboxWriter>()
+            .AddSingleton<INatsOutbox, NatsOutbox>()
+            .AddHostedService<OutboxDeliveryService>();
     }
 }

@@ -1,5 +1,4 @@
-// Stand-in for the maker's Elladex.AmbientTransactions package, which no registry serves: the
-// caller's open PostgreSQL transaction, with actions that run once it commits.
+// Stand-in for the maker's Elladex.AmbientTransactions package, which no registry serves.
 using Npgsql;
 
 namespace Elladex.AmbientTransactions;
@@ -8,25 +7,16 @@ public interface IAmbientTransaction
 {
     NpgsqlConnection Connection { get; }
     NpgsqlTransaction Transaction { get; }
-
-    /// <summary>
-    /// Runs the action after the transaction commits; a rollback drops it.
-    /// </summary>
     void OnCommitted(Action action);
 }
 
-public sealed class AmbientTransaction : IAmbientTransaction, IAsyncDisposable
+public sealed class AmbientTransaction(NpgsqlConnection connection, NpgsqlTransaction transaction)
+    : IAmbientTransaction, IAsyncDisposable
 {
     private readonly List<Action> _onCommitted = [];
 
-    private AmbientTransaction(NpgsqlConnection connection, NpgsqlTransaction transaction)
-    {
-        Connection = connection;
-        Transaction = transaction;
-    }
-
-    public NpgsqlConnection Connection { get; }
-    public NpgsqlTransaction Transaction { get; }
+    public NpgsqlConnection Connection { get; } = connection;
+    public NpgsqlTransaction Transaction { get; } = transaction;
 
     public static async Task<AmbientTransaction> BeginAsync(NpgsqlDataSource dataSource, CancellationToken ct = default)
     {
@@ -39,16 +29,9 @@ public sealed class AmbientTransaction : IAmbientTransaction, IAsyncDisposable
     public async Task CommitAsync(CancellationToken ct = default)
     {
         await Transaction.CommitAsync(ct).ConfigureAwait(false);
-        foreach (var action in _onCommitted)
-            action();
+        _onCommitted.ForEach(action => action());
     }
 
-    /// <summary>
-    /// An uncommitted transaction is rolled back here, and its actions never run.
-    /// </summary>
-    public async ValueTask DisposeAsync()
-    {
-        await Transaction.DisposeAsync().ConfigureAwait(false);
-        await Connection.DisposeAsync().ConfigureAwait(false);
-    }
+    // Closing the connection rolls back an uncommitted transaction.
+    public ValueTask DisposeAsync() => Connection.DisposeAsync();
 }

@@ -1,5 +1,4 @@
-// Stand-in for the maker's Elladex.Nats.Models package, which no registry serves: the saga a
-// message belongs to.
+// Stand-in for the maker's Elladex.Nats.Models package, which no registry serves.
 namespace Elladex.Nats.Models;
 
 public sealed record SagaModel(Guid SagaId, string StepName);
