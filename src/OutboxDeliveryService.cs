@@ -15,14 +15,14 @@ internal sealed class OutboxDeliveryService(OutboxOptions options, IOutboxMigrat
 {
     private readonly NatsJSContext _jetStream = new(connection);
 
-    // Before the host has started, for the first publish.
+    // Migrates before the host has started, for the first publish.
     public override async Task StartAsync(CancellationToken ct)
     {
         await migrator.MigrateAsync(ct).ConfigureAwait(false);
         await base.StartAsync(ct).ConfigureAwait(false);
     }
 
-    // A failed read restarts at the next tick.
+    // A failed channel read restarts at the next tick.
     protected override Task ExecuteAsync(CancellationToken ct) => Task.WhenAll(
         EveryAsync(options.PollingInterval, ReadChannelAsync, ct),
         EveryAsync(options.PollingInterval, PollAsync, ct),
